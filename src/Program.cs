@@ -68,7 +68,7 @@ class Program
                 ExecuteCommand($"adb connect {target}");
                 Thread.Sleep(500);
 
-                if (IsPortAvailable(adbPort))
+                if (IsDeviceConnected(adbPort))
                 {
                     connected = true;
                     connectedPorts.Add(adbPort);
@@ -178,7 +178,7 @@ class Program
         }
     }
 
-    static bool IsPortAvailable(int port)
+    static bool IsDeviceConnected(int port)
     {
         string target = $"127.0.0.1:{port}";
         string output = ExecuteCommand("adb devices");
